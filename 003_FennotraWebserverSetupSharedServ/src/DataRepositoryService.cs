@@ -592,7 +592,7 @@ ELSE
         /// Runs arbitrary SQL with string parameters. It reports true only when more than one row
         /// was affected, so a single-row change returns false.
         /// </summary>
-        public bool ExecuteNonSqlQuery(string query, Dictionary<string, string> sqlParameters)
+        public bool ExecuteNonSqlQuery(string query, Dictionary<string, string> sqlParameters = null)
         {
             try
             {

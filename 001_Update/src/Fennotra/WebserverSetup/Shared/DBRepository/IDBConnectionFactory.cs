@@ -1,0 +1,9 @@
+using System.Data;
+
+namespace Fennotra.WebserverSetup.Shared.DBRepository
+{
+    public interface IDBConnectionFactory
+    {
+        IDbConnection CreateConnection();
+    }
+}

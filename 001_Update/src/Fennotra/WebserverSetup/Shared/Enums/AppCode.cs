@@ -1,0 +1,10 @@
+namespace Fennotra.WebserverSetup.Shared.Enums
+{
+    public enum AppCode
+    {
+        EBI,
+        FT,
+        JD,
+        WS
+    }
+}

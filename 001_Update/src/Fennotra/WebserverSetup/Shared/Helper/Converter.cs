@@ -1,0 +1,13 @@
+namespace Fennotra.WebserverSetup.Shared.Helper
+{
+    public static class Converter
+    {
+        /// <summary>
+        /// "true" in any case and "1" are true; anything else, null included, is false.
+        /// </summary>
+        public static bool StringToBoolean(string value)
+        {
+            return string.Equals(value?.Trim(), "true", System.StringComparison.OrdinalIgnoreCase) || value?.Trim() == "1";
+        }
+    }
+}

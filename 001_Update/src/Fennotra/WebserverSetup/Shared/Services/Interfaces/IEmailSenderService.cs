@@ -1,0 +1,6 @@
+namespace Fennotra.WebserverSetup.Shared.Services.Interfaces
+{
+    public interface IEmailSenderService
+    {
+    }
+}
