@@ -1,0 +1,4 @@
+using Xunit;
+
+// The tests share the FennotraRepo variable and VariableName.FennotraSoftwareDirectory.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
