@@ -20,6 +20,7 @@ using Fennotra.WebserverSetup.Shared.Services;
 using Fennotra.WebserverSetup.Shared.Enums;
 using Fennotra.WebserverSetup.Shared.DBRepository;
 using Fennotra.WebserverSetup.Shared.Models;
+using Update.WinServiceHelper;
 
 namespace Update
 {
@@ -570,6 +571,8 @@ namespace Update
                     Log.Write("Start to Update Windows account credentials in hosting");
                     _accountInfo.SaveWindowsCredentialAsync(username,password);
                     Log.Write("Updated Windows account credentials in hosting");
+                    WSConfigurationService._Log = Log;
+                    WSConfigurationService.ChangeServiceAccountInfo("FennotraWebServer", username, password);
                 }
 
                 // Empty fields keep the previously stored values instead of blanking them.

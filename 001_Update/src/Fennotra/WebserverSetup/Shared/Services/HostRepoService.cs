@@ -105,7 +105,11 @@ namespace Fennotra.WebserverSetup.Shared.Services
             return text?.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries).Select(l => l.Trim()).Where(l => l.Length > 0).ToList();
         }
 
-        private static string GetPackageFile(string line)
+        /// <summary>
+        /// The package file of a repository line, e.g. "WebServer.jz 2.1" gives "WebServer.jz"; null
+        /// for an information line.
+        /// </summary>
+        public static string GetPackageFile(string line)
         {
             string file = line.Trim().Split(' ')[0];
             return file.EndsWith(".jz", StringComparison.OrdinalIgnoreCase) ? file : null;
