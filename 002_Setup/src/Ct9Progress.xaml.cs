@@ -83,8 +83,8 @@ namespace Setup
             MovePrBar();
 
             SortedDictionary<string, string> appProfile = GetProfile();
-            // The profile is written through the repository built in Init, so it uses the database
-            // values SrvData held when Init ran.
+            // The profile is written through the repository that UpdateSrvData built again, so it
+            // uses the database values of the database page.
             _dataRepositoryService.UpdateZzProfile(appProfile, appProfile["HTTPPort"]);
             MovePrBar();
 
@@ -365,6 +365,9 @@ namespace Setup
             _mw.SrvData["DBName"] = _mw.ct3Database.txtDbName.Text;
             _mw.SrvData["DBUserName"] = _mw.ct3Database.txtUserName.Text;
             _mw.SrvData["DBPassword"] = _mw.ct3Database.txtPwd.Password;
+            // The services were built at start-up with the stored database values, none on a fresh
+            // install; they are built again with the values of the database page.
+            Init(_mw);
 
             _mw.SrvData["DomainUserName"] = _mw.ct4Digio.txtDomainUserName.Text;
             _mw.SrvData["DomainUserPwd"] = _mw.ct4Digio.txtDomainUserPwd.Password;

@@ -90,6 +90,28 @@ namespace Fennotra.WebserverSetup.Shared.Tests
         }
 
         [Fact]
+        public void SetupUnpacksItsPackageSetIntoANewInstallFolder()
+        {
+            _repository.PutPackage("set/Utils.jz", "Update.exe", "updater", "Common/bin/process_update.exe", "pu");
+            _repository.Put("set/_repository.list", "Utils.jz 6\n");
+            string decDir = _repository.AppDir();
+            string tmpDir = _repository.Folder.Combine("tmp");
+            string targetDir = _repository.Folder.Combine("Program Files", "WebServer");
+            Directory.CreateDirectory(tmpDir);
+            Repository.Pack(Path.Combine(tmpDir, "Packages.7zip"), _repository.ServerFile("set"));
+            var cmd = new HostCmdExecuter(_repository.Log);
+
+            cmd.Execute(Path.Combine(decDir, VariableName.ARCHIVER), $"e \"{Path.Combine(tmpDir, "Packages.7zip")}\"", tmpDir);
+            Zip().ExtractFiles(tmpDir, decDir, null, null);
+            Assert.True(Applications().MovePackagesFromTempToApplicationFolder(tmpDir, targetDir, null, out string message), message);
+
+            Assert.Equal("updater", File.ReadAllText(Path.Combine(targetDir, "Update.exe")));
+            Assert.Equal("pu", File.ReadAllText(Path.Combine(VariableName.FennotraSoftwareDirectory, "Common", "bin", "process_update.exe")));
+            Assert.True(File.Exists(Path.Combine(tmpDir, "_repository.list")));
+            Assert.False(File.Exists(Path.Combine(targetDir, "Utils.jz")));
+        }
+
+        [Fact]
         public void APackageInNoListFailsTheUpdate()
         {
             _repository.Put("JA_WS/_repository.list", "WebServer.jz 2.1\n");

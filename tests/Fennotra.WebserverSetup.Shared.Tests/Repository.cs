@@ -45,7 +45,12 @@ namespace Fennotra.WebserverSetup.Shared.Tests
                 File.WriteAllText(file, pathsAndTexts[i + 1]);
             }
             Directory.CreateDirectory(Path.GetDirectoryName(ServerFile(path)));
-            Run("7z", $"a -t7z \"{ServerFile(path)}\" *", content);
+            Pack(ServerFile(path), content);
+        }
+
+        public static void Pack(string archive, string contentDir)
+        {
+            Run("7z", $"a -t7z \"{archive}\" *", contentDir);
         }
 
         /// <summary>
