@@ -3,6 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using Fennotra.WebserverSetup.Shared.Models;
 using Fennotra.WebserverSetup.Shared.Services;
 using Fennotra.WebserverSetup.Shared.Services.Interfaces;
@@ -136,20 +137,20 @@ namespace Fennotra.WebserverSetup.Shared.Tests
         }
 
         [Fact]
-        public void JcommSetupIsDownloaded()
+        public async Task JcommSetupIsDownloaded()
         {
             _repository.Put("Jcomm/JcommSetup.exe", "setup");
             string dir = _repository.Folder.Combine("Logs");
 
-            string setup = Repo().DownloadJcommSetup(dir).Result;
+            string setup = await Repo().DownloadJcommSetup(dir);
 
             Assert.Equal("setup", File.ReadAllText(setup));
             File.Delete(_repository.ServerFile("Jcomm/JcommSetup.exe"));
-            Assert.Null(Repo().DownloadJcommSetup(dir).Result);
+            Assert.Null(await Repo().DownloadJcommSetup(dir));
         }
 
         [Fact]
-        public void AccountProfileNoticesAndCredentialsReachTheServer()
+        public async Task AccountProfileNoticesAndCredentialsReachTheServer()
         {
             _repository.Put("accounts/ACME/profile", "{\"EBI\":\"true\",\"AccountName\":\"Acme\"}");
             var account = new HostAccountInfoService(VariableName.ENV_VARIABLE, "ACME", _repository.Log);
@@ -162,7 +163,7 @@ namespace Fennotra.WebserverSetup.Shared.Tests
             Assert.True(account.NotifyAdmin("ACTION REQUIRED", new[] { "admin@example.com" }));
             Assert.Equal("{\"Message\":\"ACTION REQUIRED\",\"Emails\":[\"admin@example.com\"]}", File.ReadAllText(_repository.ServerFile("accounts/ACME/notify")));
 
-            Assert.True(account.SaveWindowsCredentialAsync(@"CORP\svc", "pw").Result);
+            Assert.True(await account.SaveWindowsCredentialAsync(@"CORP\svc", "pw"));
             Assert.Contains("\"UserName\":\"CORP\\\\svc\"", File.ReadAllText(_repository.ServerFile("accounts/ACME/windowscredential")));
         }
 
