@@ -7,7 +7,7 @@ namespace Fennotra.WebserverSetup.Shared.Helper
         /// </summary>
         public static bool StringToBoolean(string value)
         {
-            return string.Equals(value?.Trim(), "true", System.StringComparison.OrdinalIgnoreCase) || value?.Trim() == "1";
+            return string.Equals(value, "true", System.StringComparison.OrdinalIgnoreCase) || value == "1";
         }
     }
 }
