@@ -35,6 +35,8 @@ namespace Setup
         {
             _mw = mw;
             _userAccountService = new UserAccountService(mw.Log);
+            // The access test runs as the domain account, so it is offered when LocalSystem is unchecked.
+            btnAccessTest.IsEnabled = mw.ct4Digio.cbxLocalSystem.IsChecked == false;
         }
 
         /// <summary>

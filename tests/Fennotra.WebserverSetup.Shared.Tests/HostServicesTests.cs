@@ -68,6 +68,12 @@ namespace Fennotra.WebserverSetup.Shared.Tests
             Assert.Null(Repo().GetAllAppRepoList(new[] { "JA_WS" }));
             Assert.Null(new HostAccountInfoService(VariableName.ENV_VARIABLE, "ACME", _repository.Log).GetProfileByAccountCode());
             Assert.Contains("FennotraRepo is not set", _repository.Folder.LogText);
+
+            // A host name alone is an https host; the stand-in speaks only http, so nothing is found.
+            string host = new Uri(_repository.Server.Address).Authority;
+            Environment.SetEnvironmentVariable(VariableName.ENV_VARIABLE, host);
+            Assert.Null(Repo().GetApplicationCodes());
+            Assert.Contains($"Error to call https://{host}/applications", _repository.Folder.LogText);
         }
 
         [Fact]
@@ -130,7 +136,7 @@ namespace Fennotra.WebserverSetup.Shared.Tests
             string appDir = _repository.AppDir();
             File.WriteAllText(Path.Combine(appDir, "Update.exe"), "old");
 
-            Assert.True(Applications().UpdateUpdater(_repository.Folder.Combine("tmp"), appDir, new[] { "Utils.jz 6" }, Repo(), Zip(), null, null));
+            Assert.True(Applications().UpdateUpdater(_repository.Folder.Combine("tmp"), appDir, new[] { "Utils.jz 6", "EBI.Reports.jz 2" }, Repo(), Zip(), null, null));
 
             Assert.Equal("new", File.ReadAllText(Path.Combine(appDir, "Update.exe")));
             Assert.Equal("old", File.ReadAllText(Path.Combine(appDir, "Update.exe.old")));
@@ -210,6 +216,7 @@ namespace Fennotra.WebserverSetup.Shared.Tests
                 Assert.Equal("Fennotra WebServer Test", entry.GetValue("DisplayName"));
                 Assert.Equal("2.1", entry.GetValue("DisplayVersion"));
                 Assert.Equal(@"C:\Apps\WS", entry.GetValue("InstallLocation"));
+                Assert.Equal("\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Uninstall.exe") + "\"", entry.GetValue("UninstallString"));
             }
 
             uninstall.DeleteAllUninstalls();

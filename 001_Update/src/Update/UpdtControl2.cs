@@ -173,8 +173,8 @@ namespace Update
             DeleteTmpDLLs((string)_mw.SrvData["CacheFolder"]);
 
             MovePrBar();
-            // The return value is ignored here. The call is only made for its side effect of
-            // checking the service state.
+            // The return value is ignored here. The call is made for its side effect of stopping
+            // the service, so that its files can be replaced.
             _windowServiceHelper.IsServiceStop("FennotraWebServer");
 
 

@@ -4,8 +4,9 @@ using System.Data.SqlClient;
 namespace Fennotra.WebserverSetup.Shared.DBRepository
 {
     /// <summary>
-    /// SQL Server connections with SQL authentication. The values are only read when a connection
-    /// is made, so the factory can be built before they are known.
+    /// SQL Server connections with SQL authentication. The values are copied when the factory is
+    /// built (null ones too, so building it never fails) and are used as they were then; a factory
+    /// built before they are known must be built again.
     /// </summary>
     public class DBConnectionFactory : IDBConnectionFactory
     {

@@ -69,14 +69,15 @@ namespace Fennotra.WebserverSetup.Shared.Services
         }
 
         /// <summary>
-        /// Takes the updater's packages from the default application codes. The running updater's
-        /// files can't be overwritten, so each one that is replaced is first renamed aside to
-        /// &lt;name&gt;.old.
+        /// Takes only the updater's lines (Utils, Common, SetupCore.jz) of the list, from the default
+        /// application codes. The running updater's files can't be overwritten, so each one that is
+        /// replaced is first renamed aside to &lt;name&gt;.old.
         /// </summary>
         public bool UpdateUpdater(string tmpDir, string appDir, IEnumerable<string> updateList, IHostRepoService repo, IHostZipService zipService,
             Action outputCallback, Action errorCallback)
         {
-            return Install(tmpDir, appDir, repo.GetDefaultApplicationCodes(), updateList, repo, zipService, outputCallback, errorCallback, true);
+            var updaterList = updateList.Where(t => t.Contains("Utils") || t.Contains("Common") || t.StartsWith(VariableName.SETUP_CORE_SEARCH_FILTER));
+            return Install(tmpDir, appDir, repo.GetDefaultApplicationCodes(), updaterList, repo, zipService, outputCallback, errorCallback, true);
         }
 
         private bool Install(string tmpDir, string appDir, IEnumerable<string> codes, IEnumerable<string> updateList,

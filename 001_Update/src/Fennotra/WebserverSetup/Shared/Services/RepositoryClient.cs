@@ -48,6 +48,11 @@ namespace Fennotra.WebserverSetup.Shared.Services
                 _log.Write($"The repository address {_envVariableName} is not set");
                 return null;
             }
+            // A host name alone (e.g. qa-repo.example, whose prefix picks the ASP.NET Core environment) is an https host.
+            if (!address.Contains("://"))
+            {
+                address = "https://" + address;
+            }
             string url = address.TrimEnd('/') + "/" + path;
             try
             {

@@ -1,3 +1,5 @@
+using System;
+using System.IO;
 using Microsoft.Win32;
 
 namespace Fennotra.WebserverSetup.Shared.Services
@@ -49,6 +51,8 @@ namespace Fennotra.WebserverSetup.Shared.Services
                 entry.SetValue(VariableName.DISPLAY_NAME_KEY, _displayName);
                 entry.SetValue("DisplayVersion", version.Trim());
                 entry.SetValue("InstallLocation", _installLocation);
+                // Windows lists no entry without it: the Uninstall.exe beside the running program.
+                entry.SetValue("UninstallString", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Uninstall.exe") + "\"");
             }
         }
     }

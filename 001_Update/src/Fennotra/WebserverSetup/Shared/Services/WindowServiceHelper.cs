@@ -19,7 +19,7 @@ namespace Fennotra.WebserverSetup.Shared.Services
         {
             try
             {
-                return ServiceController.GetServices().Any(s => s.ServiceName == serviceName);
+                return ServiceController.GetServices().Any(s => s.ServiceName == serviceName || s.DisplayName == serviceName);
             }
             catch (Exception ex)
             {
@@ -29,17 +29,34 @@ namespace Fennotra.WebserverSetup.Shared.Services
         }
 
         /// <summary>
-        /// True when the service is stopped or not installed.
+        /// Stops a running service and waits for it. True when the service is stopped or not installed.
         /// </summary>
         public bool IsServiceStop(string serviceName)
         {
-            if (!IsServiceInstalled(serviceName))
+            try
             {
-                return true;
+                if (!IsServiceInstalled(serviceName))
+                {
+                    return true;
+                }
+                using (var service = new ServiceController(serviceName))
+                {
+                    if (service.Status != ServiceControllerStatus.Stopped)
+                    {
+                        if (service.Status != ServiceControllerStatus.StopPending)
+                        {
+                            service.Stop();
+                        }
+                        service.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(30));
+                        _log.Write($"Service {serviceName} stopped");
+                    }
+                    return true;
+                }
             }
-            using (var service = new ServiceController(serviceName))
+            catch (Exception ex)
             {
-                return service.Status == ServiceControllerStatus.Stopped;
+                _log.Write($"Error to stop the service {serviceName}: {ex.Message}");
+                return false;
             }
         }
 
