@@ -98,8 +98,8 @@ namespace Fennotra.WebserverSetup.Shared.Services
                             SELECT @SqlStatement ='CREATE ROLE ' + QUOTENAME(@roleName)
                             EXEC sp_executesql @SqlStatement
                             END
-                            DECLARE @tempSchemaTable TABLE(Name NVARCHAR(20))
-                            DECLARE @schemaName NVARCHAR(20)
+                            DECLARE @tempSchemaTable TABLE(Name SYSNAME)
+                            DECLARE @schemaName SYSNAME
                             INSERT INTO @tempSchemaTable
                             SELECT DISTINCT  s.name
                             FROM sys.all_objects ao
@@ -126,7 +126,7 @@ namespace Fennotra.WebserverSetup.Shared.Services
 
                 // The database user, role and grants are made in whichever database the handler's
                 // connection points to.
-                int ret = _wSDBRepositoryHandler.ExecuteNonQuery(query, CommandType.Text, parameters.ToArray());
+                _ = _wSDBRepositoryHandler.ExecuteNonQuery(query, CommandType.Text, parameters.ToArray());
 
                 // The FennotraBoard database, when present, also gets the user with the
                 // db_FennotraAppExecutor role, whatever roleName was passed in.
@@ -134,9 +134,9 @@ namespace Fennotra.WebserverSetup.Shared.Services
                 {
                     CreateFennotraAppSqlUserInDatabase("FennotraBoard", userId, "db_FennotraAppExecutor");
                 }
-                // The password is returned only when the batch reported affected rows; a zero
-                // count gives an empty string even if the login was altered.
-                return ret > 0 ? pwd : string.Empty;
+                // A failing batch throws, so the password is in effect once the batch has run; the
+                // affected row count says nothing of it (none when no schema holds a user table).
+                return pwd;
             }
             catch (Exception ex)
             {
@@ -248,8 +248,11 @@ namespace Fennotra.WebserverSetup.Shared.Services
                 {
                     if (sqlLine.ToUpperInvariant().Trim() == "GO")
                     {
-                        // Two GO lines in a row send an empty batch.
-                        _wSDBRepositoryHandler.ExecuteNonQuery(sqlQuery, CommandType.Text);
+                        // Two GO lines in a row, or a leading GO, have no batch to send.
+                        if (!string.IsNullOrWhiteSpace(sqlQuery))
+                        {
+                            _wSDBRepositoryHandler.ExecuteNonQuery(sqlQuery, CommandType.Text);
+                        }
                         sqlQuery = string.Empty;
                     }
                     else
@@ -320,7 +323,7 @@ namespace Fennotra.WebserverSetup.Shared.Services
 
         /// <summary>
         /// Ensures the role exists and grants it rights on every schema that holds a user table in
-        /// the current database. Success depends on the reported row count.
+        /// the current database. A failing batch throws and gives false.
         /// </summary>
         public bool GrantSqlRoleForExecutor(string roleName)
         {
@@ -334,8 +337,8 @@ namespace Fennotra.WebserverSetup.Shared.Services
                             SELECT @SqlStatement ='CREATE ROLE ' + QUOTENAME(@roleName)
                             EXEC sp_executesql @SqlStatement
                             END
-                            DECLARE @tempSchemaTable TABLE(Name NVARCHAR(20))
-                            DECLARE @schemaName NVARCHAR(20)
+                            DECLARE @tempSchemaTable TABLE(Name SYSNAME)
+                            DECLARE @schemaName SYSNAME
                             INSERT INTO @tempSchemaTable
                             SELECT DISTINCT  s.name
                             FROM sys.all_objects ao
@@ -351,9 +354,9 @@ namespace Fennotra.WebserverSetup.Shared.Services
                             DELETE @tempSchemaTable WHERE Name=@schemaName
                             END";
 
-                int ret = _wSDBRepositoryHandler.ExecuteNonQuery(sqlStr, CommandType.Text, new SPParameter() { ParamName = "@roleName", Value = roleName });
+                _ = _wSDBRepositoryHandler.ExecuteNonQuery(sqlStr, CommandType.Text, new SPParameter() { ParamName = "@roleName", Value = roleName });
 
-                return ret > 0;
+                return true;
             }
             catch (Exception ex)
             {
@@ -394,7 +397,8 @@ namespace Fennotra.WebserverSetup.Shared.Services
             {
                 // The procedure turns on xp_cmdshell, lists the folder with dir, and runs each
                 // file whose name begins with @AppCode through sqlcmd, in name order, using the
-                // supplied credentials.
+                // supplied credentials; the password reaches sqlcmd through SQLCMDPASSWORD, not
+                // its command line. It then sets both options back as they were.
                 string sqlStr = @"
                                                   CREATE PROCEDURE [dbo].[run_sql_scripts_from_directory_v3](
                                                     @directoryPath varchar(2000),
@@ -405,6 +409,10 @@ namespace Fennotra.WebserverSetup.Shared.Services
                                                     )
                                                 AS
  
+                                                declare @advancedOptions int, @cmdShell int
+                                                select @advancedOptions = CONVERT(int, value_in_use) from sys.configurations where name = 'show advanced options'
+                                                select @cmdShell = CONVERT(int, value_in_use) from sys.configurations where name = 'xp_cmdshell'
+
                                                     -- To allow advanced options to be changed.
                                                 EXEC sp_configure 'show advanced options', 1
  
@@ -445,8 +453,8 @@ namespace Fennotra.WebserverSetup.Shared.Services
                                                                 Declare @hostName varchar(50)
                                                                 select @hostName = @@SERVERNAME
 
-                                                                SET @vSQLStmt = 'master.dbo.xp_cmdshell ''sqlcmd -S ' + @hostName + ' -U ' + @username + ' -P ' + @password + ' -d ' + @database + ' -i ""' + @directoryPath + '\' + @vFileName + '""'''
-                                                                EXECUTE(@vSQLStmt)
+                                                                SET @vSQLStmt = 'set ""SQLCMDPASSWORD=' + @password + '"" && sqlcmd -S ""' + @hostName + '"" -U ""' + @username + '"" -d ""' + @database + '"" -i ""' + @directoryPath + '\' + @vFileName + '""'
+                                                                EXECUTE master.dbo.xp_cmdshell @vSQLStmt
 
                                                                 FETCH NEXT FROM cFiles INTO @vFileName
                                                         END
@@ -455,7 +463,12 @@ namespace Fennotra.WebserverSetup.Shared.Services
                                                         DEALLOCATE cFiles
 
                                                         DROP TABLE ##SQLFiles
-                                                COMMIT TRANSACTION";
+                                                COMMIT TRANSACTION
+
+                                                EXEC sp_configure 'xp_cmdshell', @cmdShell
+                                                RECONFIGURE
+                                                EXEC sp_configure 'show advanced options', @advancedOptions
+                                                RECONFIGURE";
 
                 _wSDBRepositoryHandler.ExecuteNonQuery(sqlStr, CommandType.Text);
             }
@@ -545,8 +558,8 @@ ELSE
             {
                 // Closing brackets are doubled so that dbName cannot end the bracketed identifier.
                 string query = "USE [" + dbName.Replace("]", "]]") + @"];
-                    DECLARE @tempSchemaTable TABLE(Name NVARCHAR(20))
-                    DECLARE @schemaName NVARCHAR(20)
+                    DECLARE @tempSchemaTable TABLE(Name SYSNAME)
+                    DECLARE @schemaName SYSNAME
                     , @SqlStatement NVARCHAR(MAX)
                     IF NOT EXISTS(SELECT principal_id FROM sys.database_principals WHERE name = @userName) BEGIN
                     SELECT @SqlStatement = 'CREATE USER '+QUOTENAME(@userName) +'FOR LOGIN '+QUOTENAME(@userName)
@@ -577,9 +590,9 @@ ELSE
                 parameters.Add(new SPParameter() { ParamName = "@userName", Value = userId });
                 parameters.Add(new SPParameter() { ParamName = "@roleName", Value = roleName });
 
-                int ret = _wSDBRepositoryHandler.ExecuteNonQuery(query, CommandType.Text, parameters.ToArray());
+                _ = _wSDBRepositoryHandler.ExecuteNonQuery(query, CommandType.Text, parameters.ToArray());
 
-                return ret > 0;
+                return true;
             }
             catch (Exception ex)
             {
@@ -589,8 +602,8 @@ ELSE
         }
 
         /// <summary>
-        /// Runs arbitrary SQL with string parameters. It reports true only when more than one row
-        /// was affected, so a single-row change returns false.
+        /// Runs arbitrary SQL with string parameters. It reports true when at least one row was
+        /// affected.
         /// </summary>
         public bool ExecuteNonSqlQuery(string query, Dictionary<string, string> sqlParameters = null)
         {
@@ -606,13 +619,13 @@ ELSE
 
                     int ret = _wSDBRepositoryHandler.ExecuteNonQuery(query, CommandType.Text, parameters.ToArray());
 
-                    return ret > 1;
+                    return ret > 0;
                 }
                 else
                 {
                     int ret = _wSDBRepositoryHandler.ExecuteNonQuery(query, CommandType.Text);
 
-                    return ret > 1;
+                    return ret > 0;
                 }
             }
             catch (Exception ex)

@@ -101,18 +101,22 @@ namespace Fennotra.WebserverSetup.Shared.Tests
             Assert.Equal("master", create.Parameters["@defaultDataBase"]);
             Assert.Equal(2, _sql.Commands.Count);
 
-            _sql.Answer = c => 0;
+            // No schema holds a user table yet: no rows are reported, but the login has the password.
+            _sql.Answer = c => -1;
+            Assert.Equal("given", _service.CreateFennotraAppSqlUser("jonasapp", "given", "role", "db"));
+
+            _sql.Answer = c => throw new InvalidOperationException("login failed");
             Assert.Equal("", _service.CreateFennotraAppSqlUser("jonasapp", "given", "role", "db"));
         }
 
         [Fact]
-        public void NonSqlQueryReportsMoreThanOneAffectedRow()
+        public void NonSqlQueryReportsAffectedRows()
         {
-            _sql.Answer = c => 2;
-            Assert.True(_service.ExecuteNonSqlQuery("ALTER DATABASE [x] SET COMPATIBILITY_LEVEL = 150"));
+            _sql.Answer = c => 0;
+            Assert.False(_service.ExecuteNonSqlQuery("ALTER DATABASE [x] SET COMPATIBILITY_LEVEL = 150"));
 
             _sql.Answer = c => 1;
-            Assert.False(_service.ExecuteNonSqlQuery("UPDATE t SET a=@a", new Dictionary<string, string> { ["@a"] = "1" }));
+            Assert.True(_service.ExecuteNonSqlQuery("UPDATE t SET a=@a", new Dictionary<string, string> { ["@a"] = "1" }));
             Assert.Equal("1", _sql.Commands.Last().Parameters["@a"]);
         }
     }
