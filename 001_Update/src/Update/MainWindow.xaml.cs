@@ -39,6 +39,7 @@ namespace Update
         public IEnumerable<HybridApplication> HybridApps;
         public IDataRepositoryService _dataRepositoryService;
         private int _ucCounter = 0;
+        private EventHandler _accountButtonsHandler;
         private string programData;
         private IEmailSenderService _emailSendlerService;
         private SortedDictionary<string, string> _appProfile;
@@ -130,7 +131,7 @@ namespace Update
                   _dataRepositoryHandler = new DataRepositoryHandler(connectionFactory, dataReaderUtility, Log);
                   _dataRepositoryService = new DataRepositoryService(_dataRepositoryHandler, new HostingSystem(), Log);
 
-                  var localIP = Dns.GetHostEntry(Dns.GetHostName()).AddressList.FirstOrDefault(a => a.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork).ToString();
+                  var localIP = Dns.GetHostEntry(Dns.GetHostName()).AddressList.FirstOrDefault(a => a.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork)?.ToString();
 
                   if (AutoUpdate)
                   {
@@ -204,9 +205,10 @@ namespace Update
                     if (File.Exists(listFile))
                     {
                         var rootDir = _hostingSystem.GetDirectoryName(listFile);
-                        // Each list is snapshotted to "_repository_tmp.list" next to the original,
-                        // to be compared with after the update.
-                        File.Copy(listFile, _hostingSystem.PathCombine(rootDir, "_repository_tmp.list"), true);
+                        // Each list is snapshotted next to the original under its own name with
+                        // "_tmp" added, e.g. "_repository_tmp.list", to be compared with after the
+                        // update.
+                        File.Copy(listFile, _hostingSystem.PathCombine(rootDir, Path.GetFileNameWithoutExtension(listFile) + "_tmp.list"), true);
                         foreach (var itm in File.ReadAllLines(listFile))
                         {
                             LocalRepoList.Add(itm.Trim());
@@ -383,7 +385,9 @@ namespace Update
                 // chosen.
                 btnNext.IsEnabled = updateDomainUserControl.IsAuthenticatedDomainUser;
                 updateDomainUserControl.btnTestDomainUser.IsEnabled = !updateDomainUserControl.IsAuthenticatedDomainUser;
-                updateDomainUserControl.ButtonIsVisible += (ctDb, argums) =>
+                // The handler of an earlier visit is removed first, so Back and Next add none twice.
+                updateDomainUserControl.ButtonIsVisible -= _accountButtonsHandler;
+                _accountButtonsHandler = (ctDb, argums) =>
                 {
                     var controll = ctDb as UpdateDomainUserControl;
                     if (controll == null)
@@ -403,6 +407,7 @@ namespace Update
                         updateDomainUserControl.btnTestDomainUser.IsEnabled = true;
                     }
                 };
+                updateDomainUserControl.ButtonIsVisible += _accountButtonsHandler;
             }
             else
             {
@@ -637,7 +642,7 @@ namespace Update
                     if (isOrunIntalled || isOrisIntalled || isFmassIntalled)
                     {
                         // Wait blocks the UI thread. InstallJcommAsync uses ConfigureAwait(false)
-                        // on its first await so its continuation does not need this thread.
+                        // on its awaits so its continuations do not need this thread.
                         InstallJcommAsync().Wait();
                     }
                     _dataRepositoryService.UpdateZzProfile(_appProfile, (string)SrvData["HttpPort"]);
@@ -756,7 +761,7 @@ namespace Update
                 var appDir = _hostingSystem.PathCombine(AppDir, "Logs");
                 var setup = await _repo.DownloadJcommSetup(appDir).ConfigureAwait(false);
                 // Pauses 2 s after the download before the setup is checked and run.
-                await Task.Delay(2000);
+                await Task.Delay(2000).ConfigureAwait(false);
 
                 if (string.IsNullOrEmpty(setup))
                 {

@@ -67,12 +67,14 @@ namespace Update
             _log.Write("Starting uninstall Win Service: " + hReportingExeFile);
             try
             {
-                var serviceController = new ServiceController("FennotraWebServer");
-                var timeout = TimeSpan.FromMilliseconds(30000);
-                if (!_windowServiceHelper.IsServiceStop("FennotraWebServer"))
+                using (var serviceController = new ServiceController("FennotraWebServer"))
                 {
-                    serviceController.Stop();
-                    serviceController.WaitForStatus(ServiceControllerStatus.Stopped, timeout);
+                    var timeout = TimeSpan.FromMilliseconds(30000);
+                    if (!_windowServiceHelper.IsServiceStop("FennotraWebServer"))
+                    {
+                        serviceController.Stop();
+                        serviceController.WaitForStatus(ServiceControllerStatus.Stopped, timeout);
+                    }
                 }
             }
             catch (Exception ex)

@@ -39,6 +39,9 @@ namespace Update.WinServiceHelper
             string databaseName,
             uint dwAccess);
 
+        [DllImport("advapi32.dll", SetLastError = true)]
+        static extern bool CloseServiceHandle(IntPtr hSCObject);
+
         private const int SC_MANAGER_ALL_ACCESS = 0xf003f;
         /// <summary>
         /// Tells ChangeServiceConfig to keep the service type, start type and error control
@@ -108,23 +111,25 @@ namespace Update.WinServiceHelper
         
         /// <summary>
         /// Any failure, including a zero handle from either open call, is turned into a logged
-        /// false so the caller can fall back to WMI. The handles opened here are not closed in this
-        /// method.
+        /// false so the caller can fall back to WMI. The handles opened here are closed before it
+        /// returns.
         /// </summary>
         private static bool ChangeServiceAccountInfo_Win32(string serviceName, string username, string password)
         {
+            IntPtr scManager = IntPtr.Zero;
+            IntPtr hService = IntPtr.Zero;
             try
             {
                 _Log.Write("Changing Service AccountInfo using Win 32....");
 
-                IntPtr scManager = OpenSCManager(null, null, SC_MANAGER_ALL_ACCESS);
+                scManager = OpenSCManager(null, null, SC_MANAGER_ALL_ACCESS);
 
                 if (scManager == IntPtr.Zero)
                 {
                     throw new ExternalException("Open Service Manager Error");
                 }
 
-                IntPtr hService = OpenService(scManager, serviceName, SERVICE_QUERY_CONFIG | SERVICE_CHANGE_CONFIG);
+                hService = OpenService(scManager, serviceName, SERVICE_QUERY_CONFIG | SERVICE_CHANGE_CONFIG);
 
                 if (hService == IntPtr.Zero)
                 {
@@ -157,6 +162,11 @@ namespace Update.WinServiceHelper
             {
                 _Log.Write("Win 32 Service account information changed with error:" + e.ToString());
                 return false;
+            }
+            finally
+            {
+                if (hService != IntPtr.Zero) CloseServiceHandle(hService);
+                if (scManager != IntPtr.Zero) CloseServiceHandle(scManager);
             }
 
         }
