@@ -34,7 +34,9 @@ namespace Setup
             }
 
             var rm = new ResourceManager(GetType().Namespace + ".Properties.Resources", Assembly.GetExecutingAssembly());
-            return Assembly.Load((byte[])rm.GetObject(assemblyName));
+            // An assembly that is not embedded is left to the default lookup.
+            var assembly = (byte[])rm.GetObject(assemblyName);
+            return assembly == null ? null : Assembly.Load(assembly);
 
         }
     }

@@ -27,6 +27,12 @@ namespace Setup
         /// </summary>
         public string SSL_CERTIFICATE_DEFAULT_NAME = "*.jonasapp.example";
         private int _ucCounter;
+        // The page handlers, kept so that a page shown again replaces its handler instead of adding
+        // another.
+        private EventHandler _databaseButtonsHandler;
+        private EventHandler _accountButtonsHandler;
+        private EventHandler _customButtonsHandler;
+        private EventHandler _providexButtonsHandler;
         private readonly IHostingSystem _hostingSystem;
         private readonly IFileOperation _fileOperation;
         internal IConfigurationService ConfigurationService;
@@ -259,7 +265,8 @@ namespace Setup
                 }
                 else
                     btnNext.IsEnabled = false;
-                ct3Database.ButtonIsVisable += (ctDb, args) =>
+                ct3Database.ButtonIsVisable -= _databaseButtonsHandler;
+                _databaseButtonsHandler = (ctDb, args) =>
                 {
                     if ((ctDb as Ct3Database).IsConnected)
                     {
@@ -272,6 +279,7 @@ namespace Setup
                         ct3Database.btnTestDbCon.IsEnabled = true;
                     }
                 };
+                ct3Database.ButtonIsVisable += _databaseButtonsHandler;
                 this._ucCounter++;
             }
             else if (this._ucCounter == 2)
@@ -294,7 +302,8 @@ namespace Setup
                 {
                     btnNext.IsEnabled = false;
                 }
-                ct4Digio.ButtonIsVisible += (ctDigio, args) =>
+                ct4Digio.ButtonIsVisible -= _accountButtonsHandler;
+                _accountButtonsHandler = (ctDigio, args) =>
                 {
                     var ctDig = ctDigio as Ct4Digio;
                     if (ctDig.cbxLocalSystem.IsChecked.HasValue)
@@ -317,6 +326,7 @@ namespace Setup
                         ct4Digio.btnTestDomainUser.IsEnabled = true;
                     }
                 };
+                ct4Digio.ButtonIsVisible += _accountButtonsHandler;
                 this._ucCounter++;
             }
             else if (this._ucCounter == 3)
@@ -359,7 +369,8 @@ namespace Setup
                 {
                     btnNext.IsEnabled = false;
                 }
-                this.ct7Custom.ButtonIsVisable += (ct7, args) =>
+                this.ct7Custom.ButtonIsVisable -= _customButtonsHandler;
+                _customButtonsHandler = (ct7, args) =>
                 {
                     var ctCustom = ct7 as Ct7Custom;
                     if (ctCustom.txtInitScriptDir.IsEnabled && !string.IsNullOrEmpty(ctCustom.txtInitScriptDir.Text) && ctCustom.txtUpdateScriptDir.IsEnabled && !string.IsNullOrEmpty(ctCustom.txtUpdateScriptDir.Text))
@@ -375,6 +386,7 @@ namespace Setup
                         btnNext.IsEnabled = false;
                     }
                 };
+                this.ct7Custom.ButtonIsVisable += _customButtonsHandler;
                 this._ucCounter++;
             }
             else if (this._ucCounter == 6)
@@ -404,7 +416,8 @@ namespace Setup
                     {
                         btnNext.IsEnabled = false;
                     }
-                    ct8ProvidexDataFolder.ButtonIsVisible += (ctAppDataFolder, args) =>
+                    ct8ProvidexDataFolder.ButtonIsVisible -= _providexButtonsHandler;
+                    _providexButtonsHandler = (ctAppDataFolder, args) =>
                     {
                         ct8ProvidexDataFolder.btnAccessTest.IsEnabled = false;
                         var ctPVXData = ctAppDataFolder as Ct8ProvidexDataFolder;
@@ -422,6 +435,7 @@ namespace Setup
                             ct8ProvidexDataFolder.btnAccessTest.IsEnabled = ct4Digio.cbxLocalSystem.IsChecked.HasValue && !ct4Digio.cbxLocalSystem.IsChecked.Value;
                         }
                     };
+                    ct8ProvidexDataFolder.ButtonIsVisible += _providexButtonsHandler;
                 }
                 else
                 {
@@ -597,7 +611,8 @@ namespace Setup
                 {
                     btnNext.IsEnabled = false;
                 }
-                this.ct7Custom.ButtonIsVisable += (ct7Custom, args) =>
+                this.ct7Custom.ButtonIsVisable -= _customButtonsHandler;
+                _customButtonsHandler = (ct7Custom, args) =>
                 {
                     var ctCustom = ct7Custom as Ct7Custom;
                     if (ctCustom.txtInitScriptDir.IsEnabled && !string.IsNullOrEmpty(ctCustom.txtInitScriptDir.Text) && ctCustom.txtUpdateScriptDir.IsEnabled && !string.IsNullOrEmpty(ctCustom.txtUpdateScriptDir.Text))
@@ -613,6 +628,7 @@ namespace Setup
                         btnNext.IsEnabled = false;
                     }
                 };
+                this.ct7Custom.ButtonIsVisable += _customButtonsHandler;
                 this._ucCounter--;
             }
         }
@@ -621,7 +637,7 @@ namespace Setup
         /// Next is disabled while the database is not connected or the domain user is not
         /// authenticated, so Enter does not click it. Enter instead replays the forward step that
         /// showed the current page, which re-evaluates its button states. The counter is stepped
-        /// back before the call and restored after, leaving the page index unchanged.
+        /// back before the call, and the step moves it on again, leaving the page index unchanged.
         /// </summary>
         private void Window_KeyDown(object sender, KeyEventArgs e)
         {
@@ -630,14 +646,12 @@ namespace Setup
             {
                 this._ucCounter--;
                 this.btnNext_Click(window.btnNext, null);
-                this._ucCounter++;
                 return;
             }
             if ((e.Key == Key.Return) && this._ucCounter == 3 && !ct4Digio.IsAuthenticatedDomainUser)
             {
                 this._ucCounter--;
                 this.btnNext_Click(window.btnNext, null);
-                this._ucCounter++;
             }
         }
     }
