@@ -1,3 +1,4 @@
+using Fennotra.WebserverSetup.Shared;
 using Fennotra.WebserverSetup.Shared.DBRepository;
 using Fennotra.WebserverSetup.Shared.Services;
 using Fennotra.WebserverSetup.Shared.Services.Interfaces;
@@ -463,7 +464,7 @@ namespace Setup
             var userId = "jonasapp";
             // The app user's keys are set only when the call returns a non-empty value and the
             // user is then found with the role; otherwise they stay unset.
-            var newPassword = _hostingSystem.GeneratePassword(14);
+            var newPassword = _hostingSystem.GeneratePassword(VariableName.SqlPasswordLength);
             var res = _dataRepositoryService.CreateFennotraAppSqlUser(userId, newPassword, "db_FennotraAppExecutor", Convert.ToString(_mw.SrvData["DBName"]));
             if (!string.IsNullOrWhiteSpace(res)
                 && _dataRepositoryService.SqlUserExist(userId, "db_FennotraAppExecutor"))

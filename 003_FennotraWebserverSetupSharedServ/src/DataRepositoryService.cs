@@ -49,7 +49,7 @@ namespace Fennotra.WebserverSetup.Shared.Services
             if (string.IsNullOrWhiteSpace(pwd))
             {
                 _log.Write("CreateFennotraAppSqlUser:::Generate sql password");
-                pwd = _hostingSystem.GeneratePassword(14);
+                pwd = _hostingSystem.GeneratePassword(VariableName.SqlPasswordLength);
             }
             // The login needs a default database; master is used when none is given.
             if (string.IsNullOrWhiteSpace(defaultDataBase))

@@ -11,6 +11,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
 using Update.Models;
+using Fennotra.WebserverSetup.Shared;
 using Fennotra.WebserverSetup.Shared.Helper;
 using Fennotra.WebserverSetup.Shared.Services.Log;
 using Fennotra.WebserverSetup.Shared.Services.Interfaces;
@@ -655,7 +656,7 @@ namespace Update
                 var newUserName = "jonasapp";
                 // A fresh 14-character password is generated. CreateFennotraAppSqlUser returns the
                 // password in effect, or blank on failure.
-                var password = _dataRepositoryService.CreateFennotraAppSqlUser(newUserName, _hostingSystem.GeneratePassword(14), "db_FennotraAppExecutor", Convert.ToString(SrvData["DBName"]));
+                var password = _dataRepositoryService.CreateFennotraAppSqlUser(newUserName, _hostingSystem.GeneratePassword(VariableName.SqlPasswordLength), "db_FennotraAppExecutor", Convert.ToString(SrvData["DBName"]));
                 if (!string.IsNullOrWhiteSpace(password) && _dataRepositoryService.SqlUserExist(newUserName, "db_FennotraAppExecutor"))
                 {
                     SrvData["FennotraAppSqlUserId"] = newUserName;
