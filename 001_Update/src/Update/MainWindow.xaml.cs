@@ -42,7 +42,7 @@ namespace Update
         private int _ucCounter = 0;
         private EventHandler _accountButtonsHandler;
         private string programData;
-        private IEmailSenderService _emailSendlerService;
+        private IEmailSenderService _emailSenderService;
         private SortedDictionary<string, string> _appProfile;
         internal IHostRepoService _repo;
         private readonly IHostingSystem _hostingSystem;
@@ -88,7 +88,7 @@ namespace Update
                   IsRestarted = (args != null && args.Length > 1 && args[1] == "/restart");
 
                   programData = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
-                  AppDir = GetInstalationDir(programData);
+                  AppDir = GetInstallationDir(programData);
 
                   var logPath = $@"{_hostingSystem.PathCombine(AppDir, "Logs")}";
                   _hostingSystem.CreateDirectory(logPath);
@@ -121,7 +121,7 @@ namespace Update
 
                   DeleteOldLogFiles();
                   _accountInfo = new HostAccountInfoService("FennotraRepo", SrvData["AccountCode"].ToString(), Log);
-                  _appProfile = GetProfileAsync();
+                  _appProfile = GetProfile();
 
                   var dbServerName = (string)SrvData["DBServer"];
                   var dbName = (string)SrvData["DBName"];
@@ -388,16 +388,16 @@ namespace Update
                 updateDomainUserControl.btnTestDomainUser.IsEnabled = !updateDomainUserControl.IsAuthenticatedDomainUser;
                 // The handler of an earlier visit is removed first, so Back and Next add none twice.
                 updateDomainUserControl.ButtonIsVisible -= _accountButtonsHandler;
-                _accountButtonsHandler = (ctDb, argums) =>
+                _accountButtonsHandler = (ctAccount, args) =>
                 {
-                    var controll = ctDb as UpdateDomainUserControl;
-                    if (controll == null)
+                    var control = ctAccount as UpdateDomainUserControl;
+                    if (control == null)
                     {
                         return;
                     }
 
-                    if (controll.IsAuthenticatedDomainUser
-                        || (controll.cbxLocalSystem.IsChecked.HasValue && controll.cbxLocalSystem.IsChecked.Value))
+                    if (control.IsAuthenticatedDomainUser
+                        || (control.cbxLocalSystem.IsChecked.HasValue && control.cbxLocalSystem.IsChecked.Value))
                     {
                         btnNext.IsEnabled = true;
                         updateDomainUserControl.btnTestDomainUser.IsEnabled = false;
@@ -414,7 +414,7 @@ namespace Update
             {
                 // Stays true when nothing needs updating, so the wizard still ends with the
                 // success text.
-                var sktype = true;
+                var isUpdateSuccessful = true;
                 btnPrevious.Visibility = Visibility.Hidden;
                 updtControl1.Visibility = Visibility.Hidden;
                 updateDomainUserControl.Visibility = Visibility.Hidden;
@@ -426,13 +426,13 @@ namespace Update
                     btnNext.IsEnabled = false;
                     // PerformUpdate runs on the UI thread, and the buttons stay as set until it
                     // returns.
-                    sktype = updtControl2.PerformUpdate(_updateList, IsInit);
+                    isUpdateSuccessful = updtControl2.PerformUpdate(_updateList, IsInit);
                     updtControl2.Visibility = Visibility.Hidden;
                     lblHeader.Content = "Completing Updates";
                     updtControl1.lblText4.Content = "";
                 }
 
-                if (!sktype) // error occured
+                if (!isUpdateSuccessful) // error occured
                 {
                     updtControl1.lblText1.Content = "Click Finish to exit the Fennotra WebServer Wizard.";
                     updtControl1.lblText2.Content = "Update was not successful.";
@@ -449,7 +449,7 @@ namespace Update
                 btnNext.Visibility = Visibility.Hidden;
             }
         }
-        private string GetInstalationDir(string programData)
+        private string GetInstallationDir(string programData)
         {
             string installDir = null;
             var appProfileConfig = _hostingSystem.PathCombine(programData, @"Fennotra Software\Applications.cfg");
@@ -637,10 +637,10 @@ namespace Update
                 {
                     // A profile value of exactly 1 marks the application as installed; any other
                     // or non-numeric value does not.
-                    var isOrunIntalled = (_appProfile.ContainsKey("EBI") && int.TryParse(_appProfile["EBI"], out var ebi) && ebi == 1);
-                    var isOrisIntalled = (_appProfile.ContainsKey("OR") && int.TryParse(_appProfile["OR"], out var or) && or == 1);
-                    var isFmassIntalled = (_appProfile.ContainsKey("FM") && int.TryParse(_appProfile["FM"], out var fm) && fm == 1);
-                    if (isOrunIntalled || isOrisIntalled || isFmassIntalled)
+                    var isOrunInstalled = (_appProfile.ContainsKey("EBI") && int.TryParse(_appProfile["EBI"], out var ebi) && ebi == 1);
+                    var isOrisInstalled = (_appProfile.ContainsKey("OR") && int.TryParse(_appProfile["OR"], out var or) && or == 1);
+                    var isFmassInstalled = (_appProfile.ContainsKey("FM") && int.TryParse(_appProfile["FM"], out var fm) && fm == 1);
+                    if (isOrunInstalled || isOrisInstalled || isFmassInstalled)
                     {
                         // Wait blocks the UI thread. InstallJcommAsync uses ConfigureAwait(false)
                         // on its awaits so its continuations do not need this thread.
@@ -759,8 +759,8 @@ namespace Update
                     return;
                 }
 
-                var appDir = _hostingSystem.PathCombine(AppDir, "Logs");
-                var setup = await _repo.DownloadJcommSetup(appDir).ConfigureAwait(false);
+                var logDir = _hostingSystem.PathCombine(AppDir, "Logs");
+                var setup = await _repo.DownloadJcommSetup(logDir).ConfigureAwait(false);
                 // Pauses 2 s after the download before the setup is checked and run.
                 await Task.Delay(2000).ConfigureAwait(false);
 
@@ -783,7 +783,7 @@ namespace Update
 
                 var shell = new HostCmdExecuter(Log);
                 shell.Execute(setup, $"--account:{SrvData["AccountCode"]} --dbserver:{SrvData["DBServer"]} --pvxpath:{pvxHome} --email:{SrvData["WebServerAdminEmail"]} " +
-                    $" --sqluser:{SrvData["DBUserName"]} --sqlpwd:{SrvData["DBPassword"]}", appDir);
+                    $" --sqluser:{SrvData["DBUserName"]} --sqlpwd:{SrvData["DBPassword"]}", logDir);
             }
             catch (Exception ex)
             {
@@ -792,7 +792,7 @@ namespace Update
             }
         }
 
-        public SortedDictionary<string, string> GetProfileAsync()
+        public SortedDictionary<string, string> GetProfile()
         {
             return _accountInfo.GetProfileByAccountCode();
         }

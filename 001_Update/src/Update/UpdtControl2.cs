@@ -465,10 +465,10 @@ namespace Update
         private void DeleteProcess(string exeName)
         {
             _log.Write("Deleting all " + exeName + " processes");
-            IEnumerable<System.Diagnostics.Process> exeNames = System.Diagnostics.Process.GetProcesses().Where(pr => pr.ProcessName == exeName);
-            if (exeNames != null && exeName.Any())
+            IEnumerable<System.Diagnostics.Process> processes = System.Diagnostics.Process.GetProcesses().Where(pr => pr.ProcessName == exeName);
+            if (processes != null && exeName.Any())
             {
-                foreach (var proc in exeNames)
+                foreach (var proc in processes)
                 { 
                     _log.Write($"DeleteProcess: {exeName}");
                     proc.Kill(); 
@@ -521,14 +521,14 @@ namespace Update
                 _hostingSystem.CreateDirectory(sqlScriptsFolder);
                 _directoryFileAccessService.GrantDirAccess(sqlScriptsFolder, FileSystemRights.ReadAndExecute);
 
-                IEnumerable<string> jsonPath = files.Where(t => Path.GetExtension(t) == ".json");
-                if (jsonPath.Any())
+                IEnumerable<string> jsonFiles = files.Where(t => Path.GetExtension(t) == ".json");
+                if (jsonFiles.Any())
                 {
                     // Scripts run in groups ordered by the AppCodeSql value parsed from the text
                     // before the first dot of each JSON file name. A name that fails to parse
                     // falls back to AppCodeSql.None, so the group order depends on where None sits
                     // in that enum. Files keep their listed order within a group.
-                    foreach (var jsonFile in jsonPath.GroupBy(x =>
+                    foreach (var jsonFile in jsonFiles.GroupBy(x =>
                                  AppHelper.ParseToEnum(_hostingSystem.GetFileName(x).Split('.')[0], AppCodeSql.None)) //Exexute JSON SQL File by sequence
                                  .OrderBy(group => group.Key)
                                  .SelectMany(t => t)
@@ -555,16 +555,16 @@ namespace Update
                                     // The script file is matched by bare file name anywhere under
                                     // the extracted tree. If two subfolders hold the same name,
                                     // the first match wins.
-                                    string jsonElement = files.FirstOrDefault(t => Path.GetFileName(t) == item.FileName);
-                                    if (!string.IsNullOrEmpty(jsonElement) && File.Exists(jsonElement))
+                                    string scriptFile = files.FirstOrDefault(t => Path.GetFileName(t) == item.FileName);
+                                    if (!string.IsNullOrEmpty(scriptFile) && File.Exists(scriptFile))
                                     {
-                                        string destDir = GetSourceSqlPath(sqlScriptsFolder, item);
+                                        string destFile = GetSourceSqlPath(sqlScriptsFolder, item);
                                         // The script is moved into its
                                         // Initial/Update(Custom)Scripts folder before it is
                                         // executed, so it runs from that location rather than from
                                         // the temporary tree.
-                                        _fileOperation.FileMove(jsonElement, destDir);
-                                        _mw._dataRepositoryService.ExecSqlScripts(destDir);
+                                        _fileOperation.FileMove(scriptFile, destFile);
+                                        _mw._dataRepositoryService.ExecSqlScripts(destFile);
                                     }
                                 }
                             }
