@@ -15,12 +15,12 @@ namespace Setup
         /// </summary>
         public void Init(MainWindow mw)
         {
-            txtInstallDir.Text = string.IsNullOrWhiteSpace(mw.AppDir) ? VariableName.INSTALLET_UPDATER_DIR : mw.AppDir;
+            txtInstallDir.Text = string.IsNullOrWhiteSpace(mw.AppDir) ? VariableName.INSTALLER_UPDATER_DIR : mw.AppDir;
         }
 
         public string GetInstallationFolder()
         {
-            return string.IsNullOrWhiteSpace(txtInstallDir.Text) ? VariableName.INSTALLET_UPDATER_DIR : txtInstallDir.Text.Trim();
+            return string.IsNullOrWhiteSpace(txtInstallDir.Text) ? VariableName.INSTALLER_UPDATER_DIR : txtInstallDir.Text.Trim();
         }
     }
 }

@@ -11,7 +11,7 @@ namespace Setup
     /// </summary>
     public partial class Ct3Database : UserControl
     {
-        public event EventHandler ButtonIsVisable;
+        public event EventHandler ButtonIsVisible;
 
         public bool IsConnected { get; private set; }
 
@@ -37,13 +37,13 @@ namespace Setup
                 lblDBError.Text = "Could not connect to the database: " + ex.Message;
                 lblDBError.Visibility = Visibility.Visible;
             }
-            ButtonIsVisable?.Invoke(this, EventArgs.Empty);
+            ButtonIsVisible?.Invoke(this, EventArgs.Empty);
         }
 
         private void Field_Changed(object sender, RoutedEventArgs e)
         {
             IsConnected = false;
-            ButtonIsVisable?.Invoke(this, EventArgs.Empty);
+            ButtonIsVisible?.Invoke(this, EventArgs.Empty);
         }
     }
 }

@@ -9,7 +9,7 @@ namespace Setup
     /// </summary>
     public partial class Ct7Custom : UserControl
     {
-        public event EventHandler ButtonIsVisable;
+        public event EventHandler ButtonIsVisible;
 
         public Ct7Custom()
         {
@@ -23,12 +23,12 @@ namespace Setup
             txtUpdateScriptDir.IsEnabled = isCustom;
             btnBrowseInitial.IsEnabled = isCustom;
             btnBrowseUpdate.IsEnabled = isCustom;
-            ButtonIsVisable?.Invoke(this, EventArgs.Empty);
+            ButtonIsVisible?.Invoke(this, EventArgs.Empty);
         }
 
         private void Folder_Changed(object sender, TextChangedEventArgs e)
         {
-            ButtonIsVisable?.Invoke(this, EventArgs.Empty);
+            ButtonIsVisible?.Invoke(this, EventArgs.Empty);
         }
 
         private void btnBrowseInitial_Click(object sender, RoutedEventArgs e)

@@ -173,7 +173,7 @@ namespace Setup
                 string commonAppDir = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
                 string applicationCfg = _hostingSystem.PathCombine(commonAppDir, "Fennotra Software\\Applications.cfg");
 
-                var __appCfg = new Dictionary<string, string>();
+                var appCfg = new Dictionary<string, string>();
                 if (_fileOperation.FileExists(applicationCfg))
                 {
                     // Each line is split at its first '=' only, so values may contain '='. Lines
@@ -184,7 +184,7 @@ namespace Setup
                         var parts = line.Split(new[] { '=' }, 2);
                         if (parts.Count() > 1)
                         {
-                            __appCfg[parts[0].Trim()] = parts[1].Trim();
+                            appCfg[parts[0].Trim()] = parts[1].Trim();
                         }
                     }
                 }
@@ -197,8 +197,8 @@ namespace Setup
 
                 // Any existing WebServer entry is replaced. Entries for other applications are
                 // kept and written back sorted as "key=value".
-                __appCfg["WebServer"] = targetDir;
-                var outLines = __appCfg.Select(p => p.Key + "=" + p.Value).OrderBy(p => p).ToList();
+                appCfg["WebServer"] = targetDir;
+                var outLines = appCfg.Select(p => p.Key + "=" + p.Value).OrderBy(p => p).ToList();
                 _fileOperation.WriteToFile(applicationCfg, outLines);
 
                 // update folder rights
@@ -403,8 +403,8 @@ namespace Setup
             if (string.IsNullOrWhiteSpace(_mw.ct6Cache.txtCachePath.Text))
             {
                 // Default cache location when the field is blank or only whitespace.
-                string personalRoot = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
-                _mw.SrvData["CacheFolder"] = _hostingSystem.PathCombine(personalRoot, "Fennotra Software", "WebServer", "Cache");
+                string commonAppData = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
+                _mw.SrvData["CacheFolder"] = _hostingSystem.PathCombine(commonAppData, "Fennotra Software", "WebServer", "Cache");
             }
             else
             {

@@ -117,20 +117,20 @@ namespace Setup
                 {
                     // The folder is created now so that later steps can write ServiceData.cfg and
                     // the default Cache folder beneath it.
-                    var scriptsPath = _hostingSystem.PathCombine(programDataPath, "Fennotra Software", "WebServer");
-                    _hostingSystem.CreateDirectory(scriptsPath);
+                    var webServerDataPath = _hostingSystem.PathCombine(programDataPath, "Fennotra Software", "WebServer");
+                    _hostingSystem.CreateDirectory(webServerDataPath);
                 }
                 ct2Directory.Init(this);
                 ct3Database.txtDbServer.Text = (string)SrvData["DBServer"];
                 ct3Database.txtDbName.Text = (string)SrvData["DBName"];
                 ct3Database.txtUserName.Text = (string)SrvData["DBUserName"];
                 ct3Database.txtPwd.Password = (string)SrvData["DBPassword"];
-                bool state;
-                bool.TryParse((string)SrvData["LocalSystem"], out state);
-                ct4Digio.cbxLocalSystem.IsChecked = state;
-                ct4Digio.txtDomainUserName.IsEnabled = !state;
-                ct4Digio.txtDomainUserPwd.IsEnabled = !state;
-                ct4Digio.btnTestDomainUser.IsEnabled = !state;
+                bool isLocalSystem;
+                bool.TryParse((string)SrvData["LocalSystem"], out isLocalSystem);
+                ct4Digio.cbxLocalSystem.IsChecked = isLocalSystem;
+                ct4Digio.txtDomainUserName.IsEnabled = !isLocalSystem;
+                ct4Digio.txtDomainUserPwd.IsEnabled = !isLocalSystem;
+                ct4Digio.btnTestDomainUser.IsEnabled = !isLocalSystem;
                 ct4Digio.txtDomainUserName.Text = (string)SrvData["DomainUserName"];
                 ct4Digio.txtDomainUserPwd.Password = (string)SrvData["DomainUserPwd"];
                 ct4Digio.txtDMSServer.Text = (string)SrvData["DMSServer"];
@@ -265,7 +265,7 @@ namespace Setup
                 }
                 else
                     btnNext.IsEnabled = false;
-                ct3Database.ButtonIsVisable -= _databaseButtonsHandler;
+                ct3Database.ButtonIsVisible -= _databaseButtonsHandler;
                 _databaseButtonsHandler = (ctDb, args) =>
                 {
                     if ((ctDb as Ct3Database).IsConnected)
@@ -279,7 +279,7 @@ namespace Setup
                         ct3Database.btnTestDbCon.IsEnabled = true;
                     }
                 };
-                ct3Database.ButtonIsVisable += _databaseButtonsHandler;
+                ct3Database.ButtonIsVisible += _databaseButtonsHandler;
                 this._ucCounter++;
             }
             else if (this._ucCounter == 2)
@@ -369,7 +369,7 @@ namespace Setup
                 {
                     btnNext.IsEnabled = false;
                 }
-                this.ct7Custom.ButtonIsVisable -= _customButtonsHandler;
+                this.ct7Custom.ButtonIsVisible -= _customButtonsHandler;
                 _customButtonsHandler = (ct7, args) =>
                 {
                     var ctCustom = ct7 as Ct7Custom;
@@ -386,7 +386,7 @@ namespace Setup
                         btnNext.IsEnabled = false;
                     }
                 };
-                this.ct7Custom.ButtonIsVisable += _customButtonsHandler;
+                this.ct7Custom.ButtonIsVisible += _customButtonsHandler;
                 this._ucCounter++;
             }
             else if (this._ucCounter == 6)
@@ -490,9 +490,9 @@ namespace Setup
         /// <summary>
         /// The button is only ever made visible here; passing false changes nothing.
         /// </summary>
-        public void DisableNextBtn(bool isVisable)
+        public void ShowNextBtn(bool isVisible)
         {
-            if (isVisable)
+            if (isVisible)
             {
                 btnNext.Visibility = Visibility.Visible;
             }
@@ -597,8 +597,6 @@ namespace Setup
                 HideAllControls();
                 this.ct7Custom.Visibility = Visibility.Visible;
                 label.Content = "Custom Installation Info";
-                this.ct7Custom.Visibility = Visibility.Visible;
-                this.ct7Custom.Visibility = Visibility.Visible;
                 if (this.ct7Custom.txtInitScriptDir.IsEnabled && !string.IsNullOrEmpty(this.ct7Custom.txtInitScriptDir.Text) && this.ct7Custom.txtUpdateScriptDir.IsEnabled && !string.IsNullOrEmpty(this.ct7Custom.txtUpdateScriptDir.Text))
                 {
                     btnNext.IsEnabled = true;
@@ -611,7 +609,7 @@ namespace Setup
                 {
                     btnNext.IsEnabled = false;
                 }
-                this.ct7Custom.ButtonIsVisable -= _customButtonsHandler;
+                this.ct7Custom.ButtonIsVisible -= _customButtonsHandler;
                 _customButtonsHandler = (ct7Custom, args) =>
                 {
                     var ctCustom = ct7Custom as Ct7Custom;
@@ -628,7 +626,7 @@ namespace Setup
                         btnNext.IsEnabled = false;
                     }
                 };
-                this.ct7Custom.ButtonIsVisable += _customButtonsHandler;
+                this.ct7Custom.ButtonIsVisible += _customButtonsHandler;
                 this._ucCounter--;
             }
         }

@@ -84,7 +84,7 @@ namespace Fennotra.WebserverSetup.Shared
         /// </summary>
         public static string FennotraSoftwareDirectory =  Path.Combine(Environment.GetFolderPath( Environment.SpecialFolder.ProgramFiles), "Fennotra Software Applications");
         //***************Check Installer Version*************************
-        public static string INSTALLET_UPDATER_DIR = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), "Fennotra Software", "WebServer");
+        public static string INSTALLER_UPDATER_DIR = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), "Fennotra Software", "WebServer");
         public static class WinAccountMessage
         {
             public const string UserValid = "Successfully validated";
