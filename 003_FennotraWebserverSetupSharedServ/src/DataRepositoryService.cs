@@ -23,15 +23,15 @@ namespace Fennotra.WebserverSetup.Shared.Services
     {
         private readonly ILog _log;
 
-        private readonly IDataRepositoryHandler _wSDBRepositoryHandler;
+        private readonly IDataRepositoryHandler _dataRepositoryHandler;
 
         private readonly IHostingSystem _hostingSystem;
 
-        public DataRepositoryService(IDataRepositoryHandler wSDBRepositoryHandler
+        public DataRepositoryService(IDataRepositoryHandler dataRepositoryHandler
             , IHostingSystem hostingSystem
             , ILog log)
         {
-            _wSDBRepositoryHandler = wSDBRepositoryHandler;
+            _dataRepositoryHandler = dataRepositoryHandler;
             _log = log;
             _hostingSystem = hostingSystem;
         }
@@ -126,7 +126,7 @@ namespace Fennotra.WebserverSetup.Shared.Services
 
                 // The database user, role and grants are made in whichever database the handler's
                 // connection points to.
-                _ = _wSDBRepositoryHandler.ExecuteNonQuery(query, CommandType.Text, parameters.ToArray());
+                _ = _dataRepositoryHandler.ExecuteNonQuery(query, CommandType.Text, parameters.ToArray());
 
                 // The FennotraBoard database, when present, also gets the user with the
                 // db_FennotraAppExecutor role, whatever roleName was passed in.
@@ -155,7 +155,7 @@ namespace Fennotra.WebserverSetup.Shared.Services
             {
                 List<SPParameter> parameters = new List<SPParameter>() { new SPParameter() { ParamName = "@DatabaseName", Value = databaseName } };
                 string query = "SELECT db_id(@DatabaseName)";
-                int result = _wSDBRepositoryHandler.GetItem<int>(query, CommandType.Text, parameters.ToArray());
+                int result = _dataRepositoryHandler.GetItem<int>(query, CommandType.Text, parameters.ToArray());
                 return result > 0;
             }
             catch (Exception ex)
@@ -174,7 +174,7 @@ namespace Fennotra.WebserverSetup.Shared.Services
         {
             string dbName = (string)SrvData["DBName"];
             string dbUserName = (string)SrvData["DBUserName"];
-            string dbPasswords = (string)SrvData["DBPassword"];
+            string dbPassword = (string)SrvData["DBPassword"];
 
             _log.Write("Scripts   Folder: " + scriptsFolder);
             // The folder is sent as a UNC path because the server-side procedure lists and reads
@@ -195,11 +195,11 @@ namespace Fennotra.WebserverSetup.Shared.Services
                 SPParameter[] parameters = new[]{
                             new SPParameter(){ParamName="@directoryPath", Value=uncPath},
                             new SPParameter(){ParamName="@username", Value=dbUserName},
-                            new SPParameter(){ParamName="@password", Value=dbPasswords},
+                            new SPParameter(){ParamName="@password", Value=dbPassword},
                             new SPParameter(){ParamName="@database", Value=dbName},
                             new SPParameter(){ParamName="@AppCode", Value=appCode}
                         };
-                List<string> items = _wSDBRepositoryHandler.GetItemsByDataReader(query, CommandType.Text, parameters);
+                List<string> items = _dataRepositoryHandler.GetItemsByDataReader(query, CommandType.Text, parameters);
                 // Only the logging loop is guarded; an error from the procedure call itself
                 // reaches the caller.
                 try
@@ -251,7 +251,7 @@ namespace Fennotra.WebserverSetup.Shared.Services
                         // Two GO lines in a row, or a leading GO, have no batch to send.
                         if (!string.IsNullOrWhiteSpace(sqlQuery))
                         {
-                            _wSDBRepositoryHandler.ExecuteNonQuery(sqlQuery, CommandType.Text);
+                            _dataRepositoryHandler.ExecuteNonQuery(sqlQuery, CommandType.Text);
                         }
                         sqlQuery = string.Empty;
                     }
@@ -263,7 +263,7 @@ namespace Fennotra.WebserverSetup.Shared.Services
                 // Text after the last GO is still run.
                 if (!string.IsNullOrWhiteSpace(sqlQuery))
                 {
-                    _wSDBRepositoryHandler.ExecuteNonQuery(sqlQuery, CommandType.Text);
+                    _dataRepositoryHandler.ExecuteNonQuery(sqlQuery, CommandType.Text);
                 }
                 return true;
             }
@@ -283,7 +283,7 @@ namespace Fennotra.WebserverSetup.Shared.Services
             try
             {
                 string sqlQry = "SELECT name as output FROM sys.databases WHERE [name] NOT in ('master','tempdb','model','msdb')";
-                items = _wSDBRepositoryHandler.GetItemsByDataReader(sqlQry, CommandType.Text);
+                items = _dataRepositoryHandler.GetItemsByDataReader(sqlQry, CommandType.Text);
             }
             catch (Exception ex)
             {
@@ -305,8 +305,7 @@ namespace Fennotra.WebserverSetup.Shared.Services
                                 END";
             List<SPParameter> parameters = new List<SPParameter>();
             parameters.Add(new SPParameter() { ParamName = "@TargetSchema", Value = targetSchema });
-            int currentVersion = _wSDBRepositoryHandler.GetItem<int>(sqlStr, CommandType.Text, parameters.ToArray());
-            return currentVersion;
+            return _dataRepositoryHandler.GetItem<int>(sqlStr, CommandType.Text, parameters.ToArray());
         }
 
         /// <summary>
@@ -317,8 +316,7 @@ namespace Fennotra.WebserverSetup.Shared.Services
             string query = "SELECT [Value] FROM dbo.zzProfile WHERE [Name] = @Name";
             List<SPParameter> parameters = new List<SPParameter>();
             parameters.Add(new SPParameter() { ParamName = "@Name", Value = name });
-            string currentVersion = _wSDBRepositoryHandler.GetItem<string>(query, CommandType.Text, parameters.ToArray());
-            return currentVersion;
+            return _dataRepositoryHandler.GetItem<string>(query, CommandType.Text, parameters.ToArray());
         }
 
         /// <summary>
@@ -354,7 +352,7 @@ namespace Fennotra.WebserverSetup.Shared.Services
                             DELETE @tempSchemaTable WHERE Name=@schemaName
                             END";
 
-                _ = _wSDBRepositoryHandler.ExecuteNonQuery(sqlStr, CommandType.Text, new SPParameter() { ParamName = "@roleName", Value = roleName });
+                _ = _dataRepositoryHandler.ExecuteNonQuery(sqlStr, CommandType.Text, new SPParameter() { ParamName = "@roleName", Value = roleName });
 
                 return true;
             }
@@ -372,14 +370,14 @@ namespace Fennotra.WebserverSetup.Shared.Services
         {
             bool isInitInstallation = true;
             string sqlStr = @"SELECT Count(*) FROM sys.objects WHERE object_id = OBJECT_ID(N'[dbo].[zzProfile]') AND type in (N'U')";
-            int count = _wSDBRepositoryHandler.GetItem<int>(sqlStr, CommandType.Text);
+            int count = _dataRepositoryHandler.GetItem<int>(sqlStr, CommandType.Text);
 
             if (count > 0)
             {
                 List<SPParameter> parameters = new List<SPParameter>() { new SPParameter() { ParamName = "@AppCode", Value = appCode } };
                 // The Value column is varchar, so comparing it with 0 converts the text to a
                 // number; non-numeric values in other rows can make this query fail.
-                isInitInstallation = _wSDBRepositoryHandler.GetItem<int>("SELECT COUNT(*) From [dbo].[zzProfile] WHERE Name=@AppCode and Value=0", CommandType.Text, parameters.ToArray()) > 0;
+                isInitInstallation = _dataRepositoryHandler.GetItem<int>("SELECT COUNT(*) From [dbo].[zzProfile] WHERE Name=@AppCode and Value=0", CommandType.Text, parameters.ToArray()) > 0;
             }
             return isInitInstallation;
         }
@@ -392,7 +390,7 @@ namespace Fennotra.WebserverSetup.Shared.Services
         {
             string query = "Select count(*) From INFORMATION_SCHEMA.ROUTINES Where ROUTINE_NAME = 'RUN_SQL_SCRIPTS_FROM_DIRECTORY_V3' and ROUTINE_SCHEMA = 'DBO' and ROUTINE_CATALOG = @dbName";
 
-            int numOfObjects = _wSDBRepositoryHandler.GetItem<int>(query, CommandType.Text, new SPParameter() { ParamName = "@dbName", Value = dbName });
+            int numOfObjects = _dataRepositoryHandler.GetItem<int>(query, CommandType.Text, new SPParameter() { ParamName = "@dbName", Value = dbName });
             if (numOfObjects == 0)
             {
                 // The procedure turns on xp_cmdshell, lists the folder with dir, and runs each
@@ -470,7 +468,7 @@ namespace Fennotra.WebserverSetup.Shared.Services
                                                 EXEC sp_configure 'show advanced options', @advancedOptions
                                                 RECONFIGURE";
 
-                _wSDBRepositoryHandler.ExecuteNonQuery(sqlStr, CommandType.Text);
+                _dataRepositoryHandler.ExecuteNonQuery(sqlStr, CommandType.Text);
             }
         }
 
@@ -497,7 +495,7 @@ namespace Fennotra.WebserverSetup.Shared.Services
     SELECT 1;
 ELSE
     SELECT 0;";
-            return _wSDBRepositoryHandler.GetItem<int>(query, CommandType.Text, parameters.ToArray()) > 0;
+            return _dataRepositoryHandler.GetItem<int>(query, CommandType.Text, parameters.ToArray()) > 0;
         }
 
         public void UpdateZzProfile(SortedDictionary<string, string> appProfile, string httpPort)
@@ -520,7 +518,7 @@ ELSE
 
             // Creates zzProfile on first use, outside the try, so a failure here propagates to the
             // caller.
-            _ = _wSDBRepositoryHandler.ExecuteNonQuery(query, CommandType.Text);
+            _ = _dataRepositoryHandler.ExecuteNonQuery(query, CommandType.Text);
             try
             {
                 foreach (KeyValuePair<string, string> item in appProfile)
@@ -536,9 +534,9 @@ ELSE
                             };
                     // Upsert: insert only when the update touched no row. Name is the primary key,
                     // so a row cannot be duplicated.
-                    if (_wSDBRepositoryHandler.ExecuteNonQuery("UPDATE [dbo].[zzProfile] SET [Value]=@Value WHERE [Name]=@Name;", CommandType.Text, param) == 0)
+                    if (_dataRepositoryHandler.ExecuteNonQuery("UPDATE [dbo].[zzProfile] SET [Value]=@Value WHERE [Name]=@Name;", CommandType.Text, param) == 0)
                     {
-                        _wSDBRepositoryHandler.ExecuteNonQuery("INSERT INTO [dbo].[zzProfile] ([Name],[Value]) VALUES(@Name,@Value);", CommandType.Text, param);
+                        _dataRepositoryHandler.ExecuteNonQuery("INSERT INTO [dbo].[zzProfile] ([Name],[Value]) VALUES(@Name,@Value);", CommandType.Text, param);
                     }
                 }
             }
@@ -590,7 +588,7 @@ ELSE
                 parameters.Add(new SPParameter() { ParamName = "@userName", Value = userId });
                 parameters.Add(new SPParameter() { ParamName = "@roleName", Value = roleName });
 
-                _ = _wSDBRepositoryHandler.ExecuteNonQuery(query, CommandType.Text, parameters.ToArray());
+                _ = _dataRepositoryHandler.ExecuteNonQuery(query, CommandType.Text, parameters.ToArray());
 
                 return true;
             }
@@ -617,13 +615,13 @@ ELSE
                         parameters.Add(new SPParameter() { ParamName = item.Key ?? "", Value = item.Value });
                     }
 
-                    int ret = _wSDBRepositoryHandler.ExecuteNonQuery(query, CommandType.Text, parameters.ToArray());
+                    int ret = _dataRepositoryHandler.ExecuteNonQuery(query, CommandType.Text, parameters.ToArray());
 
                     return ret > 0;
                 }
                 else
                 {
-                    int ret = _wSDBRepositoryHandler.ExecuteNonQuery(query, CommandType.Text);
+                    int ret = _dataRepositoryHandler.ExecuteNonQuery(query, CommandType.Text);
 
                     return ret > 0;
                 }
@@ -645,7 +643,7 @@ ELSE
             {
                 string sqlQuery = "SELECT SERVERPROPERTY('ProductVersion')";
 
-                return new Version(_wSDBRepositoryHandler.GetItem<string>(sqlQuery, CommandType.Text));
+                return new Version(_dataRepositoryHandler.GetItem<string>(sqlQuery, CommandType.Text));
             }
             catch (Exception ex)
             {

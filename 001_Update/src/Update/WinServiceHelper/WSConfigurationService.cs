@@ -59,13 +59,9 @@ namespace Update.WinServiceHelper
         /// </summary>
         public static bool ChangeServiceAccountInfo(string serviceName, string username, string password)
         {
-            string _serviceName = serviceName;
-            string _username = username;
-            string _password = password;
-
             _Log.Write("Changing Service AccountInfo....");
 
-            if(ChangeServiceAccountInfo_Win32(_serviceName, _username, _password) == true)
+            if(ChangeServiceAccountInfo_Win32(serviceName, username, password) == true)
             {
                 return true;
             }
@@ -74,7 +70,7 @@ namespace Update.WinServiceHelper
             {
                 // Backslashes and single quotes are escaped so the name stays inside the quoted
                 // WMI object path; a null name becomes empty.
-                string escapedServiceName = (_serviceName ?? string.Empty).Replace("\\", "\\\\").Replace("'", "\\'");
+                string escapedServiceName = (serviceName ?? string.Empty).Replace("\\", "\\\\").Replace("'", "\\'");
                 ManagementPath managementPath = new ManagementPath("Win32_Service.Name='" + escapedServiceName + "'");
                 using (ManagementObject service = new ManagementObject(managementPath))
                 {
@@ -82,7 +78,7 @@ namespace Update.WinServiceHelper
                     // Win32_Service.Change takes eleven positional arguments; only the seventh and
                     // eighth (start name and password) are set, the nulls leave the rest
                     // unchanged.
-                    object[] args = new object[] { null, null, null, null, null, null, _username, _password, null, null, null };
+                    object[] args = new object[] { null, null, null, null, null, null, username, password, null, null, null };
 
                     UInt32 result = (UInt32)service.InvokeMethod("Change", args);
                     // WMI reports success as zero; any other value is a Win32_Service return code,
