@@ -112,13 +112,13 @@ namespace Setup
                 MovePrBar();
 
                 // extract 7zDec.exe
-                _log.Write($"Extracting 7zDec.exe");
+                _log.Write("Extracting 7zDec.exe");
                 string dec7zxFullName = _hostingSystem.PathCombine(targetDir, "7zDec.exe");
                 // Deleted first so the bundled decoder always replaces any copy left in the target
                 // folder.
                 _fileOperation.FileDelete(dec7zxFullName);
                 _fileOperation.WriteAllBytes(dec7zxFullName, Properties.Resources._7zDec);
-                _log.Write($"Extracting 7zDec.exe - done.");
+                _log.Write("Extracting 7zDec.exe - done.");
                 MovePrBar();
 
                 // extract packages
@@ -421,7 +421,7 @@ namespace Setup
             }
             catch (Exception ex)
             {
-                _log.Write("Wrong folder name: " + (string)_mw.SrvData["CacheFolder"] + Environment.NewLine + ex.Message);
+                _log.Write("Wrong folder name: " + _mw.SrvData["CacheFolder"] + Environment.NewLine + ex.Message);
                 if (ex.InnerException != null)
                 {
                     _log.Write(ex.InnerException.Message);

@@ -103,7 +103,7 @@ namespace Setup
                 // yyyyMMdd.install.log. Runs on the same day append to the same file name.
                 Log = LogFactory.Create(_hostingSystem.PathCombine(logDir, $"{_hostingSystem.GetDateTimeNow():yyyyMMdd}.install.log"));
                 Log.Write("***************");
-                Log.Write($"Installation started");
+                Log.Write("Installation started");
                 DataCfgPath = _hostingSystem.PathCombine(programDataPath, "Fennotra Software\\WebServer\\ServiceData.cfg");
                 ConfigurationService = new ConfigurationService(_hostingSystem, _fileOperation, new UserAccountService(Log));
                 // Without a saved ServiceData.cfg, SrvData stays an empty Hashtable. Every lookup
